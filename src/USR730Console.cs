@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Lers;
 using System.Linq;
+using System.Configuration;
 
 namespace USR730_RemoteConsole
 {
@@ -245,7 +246,8 @@ namespace USR730_RemoteConsole
         public async Task<string> GetLocation(string mcc, string mnc, string lac, string cid)
         {
             var client = new HttpClient();
-            var request = new HttpRequestMessage(HttpMethod.Post, "http://api.lbs.yandex.net/geolocation");
+            // The service address is the GeolocationUrl setting of the host's configuration.
+            var request = new HttpRequestMessage(HttpMethod.Post, ConfigurationManager.AppSettings["GeolocationUrl"] ?? "http://api.lbs.yandex.net/geolocation");
             // The body is one form field, json=, holding JSON text. mcc, cid and lac are written
             // unquoted, so they must be numeric strings. mnc has its leading zeros trimmed, so
             // "02" is sent as 2.
