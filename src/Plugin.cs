@@ -2,8 +2,8 @@
  * Adds a measure-point action to the host's main window and, when the action is used, opens or
  * reuses a console form for that point's device. Before opening, it refreshes the point and
  * requires a device whose first poll connection has a comm device with model id 370. It then
- * copies that comm device's password into a static property, which USR730Console reads when
- * building every request packet. Open forms are kept in a locked list, one per device, and are
+ * copies that comm device's password into a static property, which a new USR730Console keeps
+ * for every request packet it builds. Open forms are kept in a locked list, one per device, and are
  * removed from it when they close.
  */
 using Lers.UI;
@@ -36,8 +36,8 @@ namespace USR730_RemoteConsole
         public static class GlobalConfig
         {
             /// <summary>
-            /// Written on every action call before a form is opened or reused, so every open
-            /// console packs requests with the password of the most recently opened point.
+            /// Written on every action call before a form is opened or reused; each console keeps
+            /// the value it finds when created, so it packs requests with its own point's password.
             /// </summary>
             public static string USRPassword { get; set; }
         }

@@ -37,7 +37,7 @@ namespace USR730_RemoteConsole
         /// </summary>
         private void CallRequestError ()
         {
-            // Raised only from the short-reply path in remoteConsole_DeviceDataReceived.
+            // Raised when a send fails and from the short-reply path in remoteConsole_DeviceDataReceived.
             if (RequestError != null)
             {
                 RequestError(this, EventArgs.Empty);
@@ -114,6 +114,11 @@ namespace USR730_RemoteConsole
         /// </summary>
         private int responseLength;
 
+        /// <summary>
+        /// Пароль устройства, для которого создан пульт: Plugin задаёт его перед созданием формы.
+        /// </summary>
+        private readonly string password = Plugin.GlobalConfig.USRPassword;
+
         public USR730Console(RemoteConsole remoteConsole)
         {
             this.remoteConsole = remoteConsole;
@@ -126,7 +131,10 @@ namespace USR730_RemoteConsole
         {
             // Discards every queued handler without calling it, so any reply that follows is
             // matched against handlers queued after this call.
-            handlers.Clear();
+            lock (handlers)
+            {
+                handlers.Clear();
+            }
         }
 
         /// <summary>
@@ -316,10 +324,9 @@ namespace USR730_RemoteConsole
         {
             // The packet is the ASCII password, then a fixed four-byte prefix, then the payload,
             // then a two-byte terminator. A 6-character password with a 3-byte payload gives
-            // 6+4+3+2 = 15 bytes. Plugin.GlobalConfig.USRPassword must be set first, because
-            // Encoding.GetBytes throws on null.
+            // 6+4+3+2 = 15 bytes. The password must be set, because Encoding.GetBytes throws on null.
             List<byte> packRequest = new List<byte>();
-            packRequest.AddRange(Encoding.ASCII.GetBytes(Plugin.GlobalConfig.USRPassword));
+            packRequest.AddRange(Encoding.ASCII.GetBytes(password));
             packRequest.AddRange(new byte[] { 0x23, 0x41, 0x54, 0x2B });
             packRequest.AddRange(rqData);
             packRequest.AddRange(new byte[] { 0x0D, 0x0A });
@@ -339,22 +346,35 @@ namespace USR730_RemoteConsole
             CommandSettings cs = new CommandSettings("", 4000, 10, responseLength, 3);
             // The handler is queued before sending, so its position in the queue follows the order
             // of SendRequest calls. That order is how replies are matched to handlers.
-            handlers.AddLast(readHandler);
+            // Replies arrive on another thread, so the queue is used under a lock.
+            LinkedListNode<UsrDataReadEventHandler> node;
+            lock (handlers)
+            {
+                node = handlers.AddLast(readHandler);
+            }
             this.responseLength = responseLength;
             // This is the number of leading password bytes to leave out of the log. The Min keeps
             // it within the packet, and the null fallback gives 0. For example, password "abc"
             // with a 15-byte packet logs bytes 3 to 14.
-            int passwordLength = Math.Min(Encoding.ASCII.GetByteCount(Plugin.GlobalConfig.USRPassword ?? string.Empty), request.Length);
+            int passwordLength = Math.Min(Encoding.ASCII.GetByteCount(password ?? string.Empty), request.Length);
             try
             {
                 await remoteConsole.SendCommandAsync(request, cs, 0);
                 // The log is written only after the send completes. If the send fails, the error
-                // is logged and the handler added above stays in the queue.
+                // is logged, the handler added above leaves the queue and RequestError is raised.
                 LogMessage("Запрос отправлен: " + Encoding.Default.GetString(request, passwordLength, request.Length - passwordLength));
             }
             catch (Exception ex)
             {
                 LogError("Ошибка чтения данных. " + ex.Message);
+                lock (handlers)
+                {
+                    if (node.List != null)
+                    {
+                        handlers.Remove(node);
+                    }
+                }
+                CallRequestError();
             }
         }
 
@@ -375,9 +395,16 @@ namespace USR730_RemoteConsole
 
             // Takes the oldest handler, the one queued for the earliest outstanding request. It is
             // removed before the length check, so a rejected reply still uses up its request's
-            // handler.
-            UsrDataReadEventHandler handler = handlers.First.Value;
-            handlers.RemoveFirst();
+            // handler. A reply that finds no queued request (after Reset, say) has none.
+            UsrDataReadEventHandler handler;
+            lock (handlers)
+            {
+                handler = handlers.First?.Value;
+                if (handlers.Count > 0)
+                {
+                    handlers.RemoveFirst();
+                }
+            }
             // A 7-byte reply, for example, is logged as an error, raises RequestError and leads to
             // a disconnect, and its handler is never called.
             if (args.Response.Length < 10)

@@ -122,6 +122,16 @@ public class ConsoleTests
         return form;
     }
 
+    private static RemoteConsole RemoteConsoleOf(Form form)
+    {
+        return (RemoteConsole)form.GetType().GetField("remoteConsole", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+    }
+
+    private static Stubs.Usr730Modem Modem(HostWindow host, int point)
+    {
+        return host.Server.MeasurePoints[point].Device.PollSettings.Connections[0].CommDevice.Modem;
+    }
+
     private static IEnumerable<Control> Descendants(Control control)
     {
         return control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
@@ -205,13 +215,20 @@ public class ConsoleTests
             WaitFor(() => Field(form, "CSQ").Text != "");
             Assert.Equal("24", Field(form, "CSQ").Text);
 
+            // The replies of a read are held back until the console has connected again: they find no request.
+            lock (Modem(host, 0).Values)
+            {
+                Press(form, "Прочитать");
+                Press(form, "Подключить");
+            }
+            Thread.Sleep(200);
             Descendants(form).OfType<ComboBox>().Single().SelectedIndex = 1;
             Press(form, "Подключить");
             Press(form, "Прочитать");
             WaitFor(() => Field(form, "CSQ").Text == "11");
             Assert.Equal("11", Field(form, "CSQ").Text);
 
-            RemoteConsole console = (RemoteConsole)form.GetType().GetField("remoteConsole", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            RemoteConsole console = RemoteConsoleOf(form);
             Item(host, "Закрыть вкладку").PerformClick();
             Assert.False(console.IsConnected);
         });
@@ -307,9 +324,12 @@ public class ConsoleTests
     {
         WithHost(host =>
         {
-            Form form = Open(host, 0);
+            Form form = Connected(host, 0);
+            // The connection drops: the sends fail and the form shows that it is disconnected.
+            RemoteConsoleOf(form).DisconnectAsync();
             Press(form, "Прочитать");
-            WaitFor(Logged(form, "Error: Ошибка чтения данных. Пульт не подключён."));
+            WaitFor(() => Field(form, "State").Text == "Отключено");
+            Assert.Equal("Отключено", Field(form, "State").Text);
             Press(form, "Подключить");
             Field(form, "Custom").Text = "CSQ";
             Press(form, "Отправить");
@@ -330,10 +350,17 @@ public class ConsoleTests
         WithHost(host =>
         {
             Form first = Open(host, 0);
-            // The second point's password now packs every request, which the first modem refuses.
+            // Each console packs its requests with its own device's password.
             Open(host, 1);
             Pages(host).SelectedIndex = 0;
             Press(first, "Подключить");
+            Press(first, "Прочитать");
+            WaitFor(() => Field(first, "CIMI").Text != "");
+            Assert.Equal("24", Field(first, "CSQ").Text);
+
+            // Once the modem's password is changed, it refuses every request with a short reply.
+            Modem(host, 0).Password = "730730";
+            Field(first, "CSQ").Text = Field(first, "CIMI").Text = "";
             Press(first, "Прочитать");
             WaitFor(() => Field(first, "State").Text == "Отключено");
             Press(first, "Прочитать");
@@ -342,6 +369,7 @@ public class ConsoleTests
             Assert.Equal("Отключено", Field(first, "State").Text);
             Assert.Equal("", Field(first, "CSQ").Text);
 
+            Modem(host, 0).Password = "usr.cn";
             Assert.Same(first, Open(host, 0));
             Press(first, "Подключить");
             Press(first, "Прочитать");
