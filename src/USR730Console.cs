@@ -253,15 +253,15 @@ namespace USR730_RemoteConsole
         /// <returns>Долгота/Широта.</returns>
         public async Task<string> GetLocation(string mcc, string mnc, string lac, string cid)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             // The service address is the GeolocationUrl setting of the host's configuration.
-            var request = new HttpRequestMessage(HttpMethod.Post, ConfigurationManager.AppSettings["GeolocationUrl"] ?? "http://api.lbs.yandex.net/geolocation");
+            using var request = new HttpRequestMessage(HttpMethod.Post, ConfigurationManager.AppSettings["GeolocationUrl"] ?? "http://api.lbs.yandex.net/geolocation");
             // The body is one form field, json=, holding JSON text. mcc, cid and lac are written
             // unquoted, so they must be numeric strings. mnc has its leading zeros trimmed, so
-            // "02" is sent as 2.
-            request.Content = new StringContent($"json={{\"common\": {{\"version\": \"1.0\", \"api_key\": \"{apikey}\"}}, \"gsm_cells\": [ {{ \"countrycode\": {mcc}, \"operatorid\": {mnc.TrimStart('0')}, \"cellid\": {cid}, \"lac\": {lac}}} ]}}");
+            // "02" is sent as 2 and "00" as 0.
+            request.Content = new StringContent($"json={{\"common\": {{\"version\": \"1.0\", \"api_key\": \"{apikey}\"}}, \"gsm_cells\": [ {{ \"countrycode\": {mcc}, \"operatorid\": {mnc.TrimStart('0').PadLeft(1, '0')}, \"cellid\": {cid}, \"lac\": {lac}}} ]}}");
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
-            var response = await client.SendAsync(request);
+            using var response = await client.SendAsync(request);
             // A non-success status throws here, and the exception reaches whoever awaits the
             // returned task.
             response.EnsureSuccessStatusCode();
