@@ -1,7 +1,7 @@
 /*
- * The jobs of the plug-in, run as the host program joins it: the example host loads the points
- * and the plug-in, the tests use its action and drive the opened form by its own controls, against
- * the modem and geolocation stand-ins. The tests share one UI thread.
+ * Tests of the plug-in in the example host: the host loads the points and the plug-in, the tests
+ * use its action and drive the opened form by its own controls, against the modem and geolocation
+ * stand-ins. The tests share one UI thread.
  */
 using System;
 using System.Collections.Concurrent;
